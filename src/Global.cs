@@ -135,6 +135,9 @@ namespace mideVel
                 var httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;
                 StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
                 var result = streamReader.ReadToEnd();
+                // Closing the reader closes the response, which frees its connection for the
+                // next call; without it, Mono's two connections per host run out.
+                streamReader.Close();
                 api.response = result;
                 // HttpStatusCode.ToString gives the enum name, not the number. Only OK is turned
                 // into "200". Every other success status stays a name such as "Created" or
@@ -170,6 +173,7 @@ namespace mideVel
                     // bank-specific phrases and error codes.
                     StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
                     message = streamReader.ReadToEnd();
+                    streamReader.Close();
                 }
                 api.response = message;
                 // On error responses the status is also the enum name, for example "Unauthorized"
@@ -850,7 +854,9 @@ namespace mideVel
         {
             try
             {
-                string exePath = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+                // The service's own assembly gives its folder; under mono-service,
+                // Application.ExecutablePath names the host instead.
+                string exePath = Path.GetDirectoryName(typeof(Global).Assembly.Location);
                 // The folder is nested by year, month and day under the executable's folder. Each
                 // day gets one file named after the day of the month, for example
                 // PSD2_SrvLogs/yyyy/MM/dd/dd.txt.
