@@ -91,7 +91,7 @@ class Statement
 static class Translator
 {
     static readonly Regex TokenRx = new Regex(@"\s+|'(?:[^']|'')*'|\[[^\]]*(?:\]\][^\]]*)*\]|@\w+|[A-Za-z_#][\w$#]*|\d+(?:\.\d+)?|.", RegexOptions.Compiled);
-    static readonly string[] Starters = { "select", "insert", "update", "delete", "create", "if", "drop" };
+    static readonly string[] Starters = { "select", "insert", "update", "delete", "create", "if", "drop", "truncate" };
 
     // Splits a batch into statements: at ';' and at a statement keyword at the top level, as
     // SQL Server accepts statements without a separator.
@@ -161,6 +161,12 @@ static class Translator
         pending = null;
         string first = current.First(c => c.Trim() != "").ToLowerInvariant();
         st.Sql = first == "create" ? TranslateCreate(string.Concat(current)) : Translate(current, conn);
+        if (first == "truncate")
+        {
+            // TRUNCATE TABLE also restarts the IDENTITY column.
+            string table = current.Last(c => c.Trim() != "");
+            st.Sql = "delete from " + table + "; delete from sqlite_sequence where name = '" + table.Trim('[', ']') + "'";
+        }
         st.IsQuery = first == "select" || st.Sql.Contains(" returning ");
         result.Add(st);
         current.Clear();
