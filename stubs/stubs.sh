@@ -28,7 +28,7 @@ make_cert() {
   local d=$RUN/cert
   [ -f "$d/server.pem" ] && return 0
   mkdir -p "$d"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=mideVel test CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=mideVel test CA $(date +%s%N)" \
     -keyout "$d/ca.key" -out "$d/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout "$d/server.key" -out "$d/server.csr" 2>/dev/null
   printf 'subjectAltName=DNS:localhost\n' > "$d/ext.cnf"
