@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -40,10 +41,13 @@ namespace mideVel.Tests
         protected object SrvValue(string sql, params object[] args) => Value(G.conString, sql, args);
         protected object LogsValue(string sql, params object[] args) => Value(G.LogConString, sql, args);
 
-        // One service tick, as the timer runs it.
+        // One service tick, as the timer runs it; the timer that WorkProcess re-arms is then
+        // disposed, so no tick of this test runs during a later one.
         protected static void Tick()
         {
-            new mideVel().WorkProcess(null, null);
+            mideVel service = new mideVel();
+            service.WorkProcess(null, null);
+            ((System.Timers.Timer)typeof(mideVel).GetField("Timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Dispose();
         }
 
         protected int LogCount(string eventName, string eventType, string descriptionLike = "%")
