@@ -8,8 +8,9 @@ and filters by the dates and the count in the request.
 Usage: bank_api.py <port> <data file>
 """
 import datetime
+import hashlib
+import hmac
 import json
-import secrets
 import sys
 import time
 import urllib.parse
@@ -20,7 +21,6 @@ REVOKED = "Consent for this account was revoked. Click to renew it."
 NO_SUBSCRIPTION = "Status active but subscription not available"
 
 DATA = {}
-ISSUED = {}  # access token -> (bank, expiry as epoch seconds)
 
 
 def today():
@@ -31,10 +31,15 @@ def tran_date(t):
     return today().replace(hour=10, minute=30, second=0, microsecond=0) - datetime.timedelta(days=t["days_ago"])
 
 
+def sign(bank, expiry):
+    return hmac.new(DATA["token_secret"].encode(), ("%s-%d" % (bank, expiry)).encode(), hashlib.sha256).hexdigest()[:32]
+
+
+# A token carries its bank and expiry, signed with the data file's token_secret, so one the
+# stand-in did not issue, or one past its expiry, is refused, and tokens outlive a restart.
 def issue(bank, lifetime):
-    token = bank + "-" + secrets.token_hex(16)
-    ISSUED[token] = (bank, time.time() + lifetime)
-    return token
+    expiry = int(time.time() + lifetime)
+    return "%s-%d-%s" % (bank, expiry, sign(bank, expiry))
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -58,8 +63,9 @@ class Handler(BaseHTTPRequestHandler):
         if bank == "hellenic":
             grant = DATA["hellenic"]["tokens"].get(token)
             return grant
-        issued = ISSUED.get(token)
-        return issued is not None and issued[0] == bank and issued[1] > time.time()
+        parts = token.split("-")
+        return (len(parts) == 3 and parts[0] == bank and parts[1].isdigit() and int(parts[1]) > time.time()
+                and hmac.compare_digest(parts[2], sign(bank, int(parts[1]))))
 
     def do_POST(self):
         url = urllib.parse.urlsplit(self.path)

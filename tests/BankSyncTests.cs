@@ -52,6 +52,18 @@ namespace mideVel.Tests
             Assert.Equal(3, History("351012345671"));
         }
 
+        // A 401 while the stored token looks valid is retried until it expires and a new one is got.
+        [Fact]
+        public void BocRetriesOnAccessTokenExpired()
+        {
+            Srv("update API_Requests set access_token = 'not-issued', expires_in = @p0 where BankID = 2", DateTime.Now.AddSeconds(2).ToString("yyyyMMddHHmmssfff"));
+            Tick();
+            Assert.True(Convert.ToInt32(LogsValue("select count(*) from PSD2_API_Requests where FunctionName = 'BOC_GetAvlBalance' and httpStatus = 'Unauthorized'")) > 1);
+            Assert.StartsWith("boc-", Token(2));
+            Assert.Equal(2500.40m, Balance("351012345671"));
+            Assert.Equal(5, History("351012345671"));
+        }
+
         // Job 7
         [Fact]
         public void HellenicSyncUpdatesBalancesAndImportsTheStatementOnce()
