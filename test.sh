@@ -10,7 +10,7 @@ build || exit 1
 "$ROOT/stubs/sample-data.sh" "$BANK_PORT" "$MAIL_PORT" > "$RUN/sample.sql" || exit 1
 start_stubs "$RUN/test-data" || { stop_stubs; exit 1; }
 export MONO_IOMAP=all SAMPLE_SQL=$RUN/sample.sql MAIL_DIR
-runner=$(ls "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe)
+runner=$(dotnet nuget locals global-packages -l | sed "s/^global-packages: //")xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 mono "$runner" "$ROOT/tests/bin/Debug/net48/mideVel.Tests.dll" -noshadow -parallel none "$@" 2>&1 | tee "$RUN/xunit.log"
 status=${PIPESTATUS[0]}
 stop_stubs
