@@ -26,6 +26,13 @@ namespace mideVel.Tests
                 name, status, DateTime.Now.AddMinutes(-minutesAgo).ToString("yyyyMMddHHmmssfff"), priority);
         }
 
+        bool Failover(bool autoSwitch)
+        {
+            G.srv_autoSwitch = autoSwitch;
+            G.srv_minutesToNotifyMaintenance = 5;
+            return G.checkSrvMaintenanceAndProcess();
+        }
+
         string Status(string name)
         {
             return (string)SrvValue("select srv_status from PSD2_SrvDetails where srv_name = @p0", name);
@@ -91,9 +98,7 @@ namespace mideVel.Tests
             Srv("truncate table PSD2_SrvDetails");
             Instance("PSD2srv_1", "OFF", 1, 0);
             Instance("PSD2srv_2", "ON", 2, 10);
-            G.srv_autoSwitch = true;
-            G.srv_minutesToNotifyMaintenance = 5;
-            Assert.True(G.checkSrvMaintenanceAndProcess());
+            Assert.True(Failover(true));
             Assert.Equal("ON", Status("PSD2srv_1"));
             Assert.Equal("OFF", Status("PSD2srv_2"));
         }
@@ -107,9 +112,7 @@ namespace mideVel.Tests
             Instance("PSD2srv_0", "OFF", 1, priorityOneMinutesAgo);
             Instance("PSD2srv_1", "OFF", 2, 0);
             Instance("PSD2srv_3", "ON", 3, 10);
-            G.srv_autoSwitch = true;
-            G.srv_minutesToNotifyMaintenance = 5;
-            Assert.Equal(takesOver, G.checkSrvMaintenanceAndProcess());
+            Assert.Equal(takesOver, Failover(true));
             Assert.Equal(takesOver ? "ON" : "OFF", Status("PSD2srv_1"));
             Assert.Equal(takesOver ? "OFF" : "ON", Status("PSD2srv_3"));
         }
@@ -120,9 +123,7 @@ namespace mideVel.Tests
             Srv("truncate table PSD2_SrvDetails");
             Instance("PSD2srv_1", "OFF", 0, 0);
             Instance("PSD2srv_2", "ON", 1, 10);
-            G.srv_autoSwitch = true;
-            G.srv_minutesToNotifyMaintenance = 5;
-            Assert.False(G.checkSrvMaintenanceAndProcess());
+            Assert.False(Failover(true));
             Assert.Equal(1, LogCount("checkSrvMaintenanceAndProcess", "ERROR", "Invalid Priority 0%"));
             Assert.Equal("ON", Status("PSD2srv_2"));
         }
@@ -133,9 +134,7 @@ namespace mideVel.Tests
             Srv("truncate table PSD2_SrvDetails");
             Instance("PSD2srv_1", "OFF", 1, 0);
             Instance("PSD2srv_2", "ON", 2, 10);
-            G.srv_autoSwitch = false;
-            G.srv_minutesToNotifyMaintenance = 5;
-            Assert.False(G.checkSrvMaintenanceAndProcess());
+            Assert.False(Failover(false));
             Assert.Equal(1, LogCount("checkSrvMaintenanceAndProcess", "ERROR", "AutoSwitch Mode OFF : Service PSD2srv_2 not running since%"));
             Assert.Equal("OFF", Status("PSD2srv_1"));
             Assert.Equal("ON", Status("PSD2srv_2"));

@@ -91,7 +91,7 @@ class Statement
 static class Translator
 {
     static readonly Regex TokenRx = new Regex(@"\s+|'(?:[^']|'')*'|\[[^\]]*(?:\]\][^\]]*)*\]|@\w+|[A-Za-z_#][\w$#]*|\d+(?:\.\d+)?|.", RegexOptions.Compiled);
-    static readonly string[] Starters = { "select", "insert", "update", "delete", "create", "if", "drop", "truncate" };
+    static readonly string[] Starters = { "select", "insert", "update", "delete", "create", "if", "truncate" };
 
     // Splits a batch into statements: at ';' and at a statement keyword at the top level, as
     // SQL Server accepts statements without a separator.
@@ -106,10 +106,10 @@ static class Translator
         {
             string t = tokens[i];
             string lower = t.ToLowerInvariant();
-            if (depth == 0 && (t == ";" || lower == "go" || (Starters.Contains(lower) && current.Any(c => c.Trim() != ""))))
+            if (depth == 0 && (t == ";" || (Starters.Contains(lower) && current.Any(c => c.Trim() != ""))))
             {
                 Flush(current, result, ref pending, conn);
-                if (t == ";" || lower == "go")
+                if (t == ";")
                 {
                     continue;
                 }
@@ -597,13 +597,10 @@ class TdsReader
                 decimal d = new decimal(BitConverter.ToInt32(m, 0), BitConverter.ToInt32(m, 4), BitConverter.ToInt32(m, 8), b[0] == 0, (byte)scale);
                 return (double)d;
             }
-            case 0x38: { int v = BitConverter.ToInt32(p, Pos); Pos += 4; return v; }
-            case 0x7F: { long v = BitConverter.ToInt64(p, Pos); Pos += 8; return v; }
-            case 0x32: return Byte() != 0 ? 1L : 0L;
-            case 0xE7: case 0xA7: case 0xEF: case 0xAF: case 0xA5: case 0xAD:
+            case 0xE7: case 0xEF:
             {
                 int max = UShort();
-                if (type != 0xA5 && type != 0xAD) Pos += 5;
+                Pos += 5;
                 byte[] b;
                 if (max == 0xFFFF)
                 {
@@ -616,9 +613,7 @@ class TdsReader
                     b = p.Skip(Pos).Take(len).ToArray();
                     Pos += len;
                 }
-                if (b == null) return null;
-                if (type == 0xA5 || type == 0xAD) return b;
-                return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
+                return b == null ? null : Encoding.Unicode.GetString(b);
             }
             default:
                 throw new NotSupportedException("parameter type 0x" + type.ToString("X2"));
