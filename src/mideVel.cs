@@ -85,30 +85,31 @@ namespace mideVel
 
                             if (appUtilities != null && appUtilities.Count != 0)
                             {
-                                // Each key is looked up only among utilities flagged isProduction;
+                                // Each key is looked up among this instance's utilities (getAppUtilities
+                                // already picks the rows by its isProduction flag);
                                 // if one is missing, Find returns null and reading utilityValue
                                 // throws, sending the whole tick to the catch handler and alert
                                 // mail.
                                 Dictionary<string, string> dic2 = new Dictionary<string, string>
                             {
-                                {"PSD2_ASTRO_GetAccountDetails", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_GetAccountDetails") && u.isProduction).utilityValue},
-                                {"PSD2_ASTRO_client_id", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_client_id") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_client_id", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_client_id") && u.isProduction).utilityValue},
-                                {"PSD2_ASTRO_GetAccessTokenFromRefreshToken", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_GetAccessTokenFromRefreshToken") && u.isProduction).utilityValue},
-                                {"PSD2_ASTRO_grant_type", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_grant_type") && u.isProduction).utilityValue},
-                                {"PSD2_ASTRO_scope", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_scope") && u.isProduction).utilityValue},
-                                {"PSD2_ASTRO_GetAccountsTransactions", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_GetAccountsTransactions") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_grant_type", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_grant_type") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_scope", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_scope") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_ClientCredential", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_ClientCredential") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_GetAvlBalance", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_GetAvlBalance") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_GetAccStatement", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_GetAccStatement") && u.isProduction).utilityValue},
-                                {"PSD2_Hellenic_GetAccounts", appUtilities.Find(u => u.utilityKey.Equals("PSD2_Hellenic_GetAccounts") && u.isProduction).utilityValue},
-                                {"PSD2_Hellenic_GetAccStatement", appUtilities.Find(u => u.utilityKey.Equals("PSD2_Hellenic_GetAccStatement") && u.isProduction).utilityValue},
-                                {"PSD2_ASTRO_BankApiURL", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_BankApiURL") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_BankApiURL",  appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_BankApiURL") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_tppId",  appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_tppId") && u.isProduction).utilityValue},
-                                {"PSD2_BOC_journeyId",  appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_journeyId") && u.isProduction).utilityValue},
+                                {"PSD2_ASTRO_GetAccountDetails", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_GetAccountDetails")).utilityValue},
+                                {"PSD2_ASTRO_client_id", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_client_id")).utilityValue},
+                                {"PSD2_BOC_client_id", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_client_id")).utilityValue},
+                                {"PSD2_ASTRO_GetAccessTokenFromRefreshToken", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_GetAccessTokenFromRefreshToken")).utilityValue},
+                                {"PSD2_ASTRO_grant_type", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_grant_type")).utilityValue},
+                                {"PSD2_ASTRO_scope", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_scope")).utilityValue},
+                                {"PSD2_ASTRO_GetAccountsTransactions", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_GetAccountsTransactions")).utilityValue},
+                                {"PSD2_BOC_grant_type", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_grant_type")).utilityValue},
+                                {"PSD2_BOC_scope", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_scope")).utilityValue},
+                                {"PSD2_BOC_ClientCredential", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_ClientCredential")).utilityValue},
+                                {"PSD2_BOC_GetAvlBalance", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_GetAvlBalance")).utilityValue},
+                                {"PSD2_BOC_GetAccStatement", appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_GetAccStatement")).utilityValue},
+                                {"PSD2_Hellenic_GetAccounts", appUtilities.Find(u => u.utilityKey.Equals("PSD2_Hellenic_GetAccounts")).utilityValue},
+                                {"PSD2_Hellenic_GetAccStatement", appUtilities.Find(u => u.utilityKey.Equals("PSD2_Hellenic_GetAccStatement")).utilityValue},
+                                {"PSD2_ASTRO_BankApiURL", appUtilities.Find(u => u.utilityKey.Equals("PSD2_ASTRO_BankApiURL")).utilityValue},
+                                {"PSD2_BOC_BankApiURL",  appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_BankApiURL")).utilityValue},
+                                {"PSD2_BOC_tppId",  appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_tppId")).utilityValue},
+                                {"PSD2_BOC_journeyId",  appUtilities.Find(u => u.utilityKey.Equals("PSD2_BOC_journeyId")).utilityValue},
                             };
                                 // Utilities must be stored before the bank calls below, which read
                                 // endpoints, client ids and scopes from the singleton.

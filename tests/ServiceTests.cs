@@ -144,11 +144,15 @@ namespace mideVel.Tests
         [Fact]
         public void ProductionFlagPicksTheUtilities()
         {
-            Srv("insert into Utilities (utilityKey, utilityValue, isProduction) values ('PSD2_ASTRO_BankApiURL', 'http://127.0.0.1:1/test', 0)");
+            Srv("update PSD2_SrvDetails set isProduction = 0 where srv_name = 'PSD2srv_1'");
+            Srv("update Utilities set isProduction = 0");
+            Srv("insert into Utilities (utilityKey, utilityValue, isProduction) values ('PSD2_ASTRO_BankApiURL', 'http://127.0.0.1:1/test', 1), ('PSD2_BOC_BankApiURL', 'http://127.0.0.1:1/test', 1), ('PSD2_Hellenic_GetAccounts', '/none', 1)");
             Tick();
-            Assert.True(G.isProduction);
+            Assert.False(G.isProduction);
             Assert.EndsWith("/astro", G.PSD2_ASTRO_BankApiURL);
             Assert.Equal(0, LogsValue("select count(*) from PSD2_SrvLogs where eventType = 'ERROR'"));
+            Assert.Equal(10, LogsValue("select count(*) from PSD2_API_Requests where httpStatus = '200'"));
+            Assert.Empty(Directory.GetFiles(MailDir));
         }
 
         [Fact]
