@@ -593,15 +593,15 @@ namespace mideVel
         /// <summary>
         /// This builds an application/x-www-form-urlencoded body such as
         /// "client_id=a&amp;grant_type=b&amp;scope=c" by joining key=value pairs with '&amp;' and
-        /// dropping the trailing '&amp;'. Keys and values are inserted as they are, without
-        /// percent-encoding. The order is the dictionary's enumeration order.
+        /// dropping the trailing '&amp;'. Keys are inserted as they are and values
+        /// percent-encoded. The order is the dictionary's enumeration order.
         /// </summary>
         public string convertBodyToString(Dictionary<string, string> body)
         {
             string res = "";
             foreach (KeyValuePair<string, string> haeder in body)
             {
-                res += "" + haeder.Key + "=" + haeder.Value + "&";
+                res += "" + haeder.Key + "=" + Uri.EscapeDataString(haeder.Value ?? "") + "&";
             }
             // With an empty dictionary res is "", so Substring(0, -1) throws
             // ArgumentOutOfRangeException. Every caller here passes at least one pair.
@@ -790,6 +790,7 @@ namespace mideVel
         {
             SqlCommand cmd = null;
             SqlConnection conn = null;
+            int textFileAttempts = 0;
             try
             {
                 conn = new SqlConnection(LogConString);
@@ -816,9 +817,9 @@ namespace mideVel
                 if (i != 1)
                 {
                     // logTextFile returns false once the line is written and true when it fails,
-                    // so this loop keeps retrying the text file until one write succeeds. It is
-                    // only reached when the insert did not report exactly one row.
-                    while (logTextFile(eventName, eventType, description, date))
+                    // so this loop retries the text file until one write succeeds, at most five
+                    // times. It is only reached when the insert did not report exactly one row.
+                    while (logTextFile(eventName, eventType, description, date) && ++textFileAttempts < 5)
                     {
                         //log in text file till successfull
                     }
@@ -828,9 +829,9 @@ namespace mideVel
             {
                 logTextFile("ERROR", "Exception in LogService Function", e.Message, DateTime.Now);
                 // The exception text was written to the file above as its own entry. This loop
-                // then retries the original event until the file write succeeds, so a log call
-                // never throws back to the caller.
-                while (logTextFile(eventName, eventType, description, date))
+                // then retries the original event until the file write succeeds, at most five
+                // times, so a log call never throws back to the caller and never hangs it.
+                while (logTextFile(eventName, eventType, description, date) && ++textFileAttempts < 5)
                 {
                     //log in text file till successfull
                 }
@@ -848,10 +849,11 @@ namespace mideVel
         }
         /// <summary>
         /// This returns false on success and true on failure, the reverse of the usual convention.
-        /// Log relies on that: its while loops spin while this returns true.
+        /// Log relies on that: its while loops retry while this returns true.
         /// </summary>
         public bool logTextFile(string eventName, string eventType, string description, DateTime date)
         {
+            FileStream fileStream = null;
             try
             {
                 // The service's own assembly gives its folder; under mono-service,
@@ -867,7 +869,7 @@ namespace mideVel
                 string logFilePath = path + "/" + DateTime.Now.ToString("dd") + ".txt";
                 // FileMode.Append creates the file if it is missing and positions writes at its
                 // end. Earlier entries of the day are kept.
-                FileStream fileStream = new FileStream(logFilePath, FileMode.Append, FileAccess.Write);
+                fileStream = new FileStream(logFilePath, FileMode.Append, FileAccess.Write);
                 StringBuilder stringBuilder = new StringBuilder();
                 stringBuilder.Append("eventName : ")
                     .Append(eventName)
@@ -888,6 +890,15 @@ namespace mideVel
                 // Any I/O failure, such as a locked file or missing rights, is reported as true so
                 // the caller retries.
                 return true;
+            }
+            finally
+            {
+                // The writer closes the stream when it gets that far; otherwise this frees the
+                // day's file for the next write.
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
             }
         }
         /// <summary>
@@ -1871,7 +1882,7 @@ namespace mideVel
                         callWebService(ref api, APITokenDetails);
                         counter++;
                         tryAgain = api.response.Contains("Unknown Error") && counter < 5;
-                        if (api.httpStatus.ToString() == "500")
+                        if (api.httpStatus.ToString() == "InternalServerError")
                         {
                             // A 500 body that is not an Astro error object makes this throw. It is
                             // caught by the outer handler, and the method returns "error".
@@ -2019,7 +2030,7 @@ namespace mideVel
                         callWebService(ref api, APITokenDetails);
                         counter++;
                         tryAgain = api.response.Contains("Unknown Error") && counter < 5;
-                        if (api.httpStatus.ToString() == "500")
+                        if (api.httpStatus.ToString() == "InternalServerError")
                         {
                             AstroErroInfo astroErroInfo = deserializeJSON<AstroErroInfo>(api.response);
                             if ((astroErroInfo.ErrorCode == "2100" || astroErroInfo.ErrorCode == "2200" || astroErroInfo.ErrorCode == "2300" || astroErroInfo.ErrorCode == "2400" || astroErroInfo.ErrorCode == "2500" || astroErroInfo.ErrorCode == "2600" || astroErroInfo.ErrorCode == "2700" || astroErroInfo.ErrorCode == "2800" || astroErroInfo.ErrorCode == "2900") && astroErroInfo.ErrorDescription.ToUpper() == "UNKNOWN ERROR" && counter < 5)//if "ErrorCode": "2200","ErrorDescription": "Unknown Error",

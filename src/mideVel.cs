@@ -13,6 +13,8 @@ namespace mideVel
 
         public int TimerTick;
 
+        private bool isStopped;
+
         public mideVel()
         {
             InitializeComponent();
@@ -267,10 +269,11 @@ namespace mideVel
                                                         {
                                                             string strGetUserAccount = null;
                                                             bool reAttempt = true;
+                                                            bool tokenRenewed = false;
                                                             // The loop repeats only on the exact reply
-                                                            // "AccessToken expired.", with no cap, so a bank
-                                                            // that keeps giving that reply keeps this tick
-                                                            // looping.
+                                                            // "AccessToken expired.", and once: the next attempt
+                                                            // gets a new token, and a refusal of that one counts
+                                                            // as an API error.
                                                             while (reAttempt)
                                                             {
                                                                 reAttempt = false;
@@ -298,9 +301,13 @@ namespace mideVel
                                                                     }
                                                                     Global.getInstance().Log("PROCESS", "Get BOC Accounts return Status ", strGetUserAccount, DateTime.Now);
                                                                 }
-                                                                else if (strGetUserAccount == "AccessToken expired.")
+                                                                else if (strGetUserAccount == "AccessToken expired." && !tokenRenewed)
                                                                 {
                                                                     reAttempt = true;
+                                                                    tokenRenewed = true;
+                                                                    // The bank refused the stored token, so it is taken as
+                                                                    // expired and the next attempt gets a new one.
+                                                                    activeAPIRequest.expires_in = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                                                                     // Retries only this accounts call; the statement
                                                                     // loop below starts with whatever token the last
                                                                     // attempt left.
@@ -314,7 +321,8 @@ namespace mideVel
                                                             }
 
                                                             // The statement call gets its own retry loop on the
-                                                            // same exact expired-token reply.
+                                                            // same exact expired-token reply, with a new token,
+                                                            // unless the accounts call already renewed it.
                                                             reAttempt = true;
                                                             while (reAttempt)
                                                             {
@@ -338,9 +346,12 @@ namespace mideVel
                                                                     // account.
                                                                     break;
                                                                 }
-                                                                else if (strGetAccountTransactions == "AccessToken expired.")
+                                                                else if (strGetAccountTransactions == "AccessToken expired." && !tokenRenewed)
                                                                 {
                                                                     reAttempt = true;
+                                                                    tokenRenewed = true;
+                                                                    activeAPIRequest.expires_in = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+                                                                    activeAPITokenListRefresh = Global.getInstance().getClientCredential(activeAPIRequest);
                                                                     continue;
                                                                 }
                                                                 else
@@ -554,9 +565,9 @@ namespace mideVel
             }
             finally
             {
-                // The finally block always re-enables the timer, so the service keeps ticking even
-                // if the catch block's logging or mail throws.
-                Timer.Enabled = true;
+                // The finally block re-enables the timer, so the service keeps ticking even if the
+                // catch block's logging or mail throws; after OnStop it leaves the timer off.
+                Timer.Enabled = !isStopped;
             }
         }
 
@@ -567,13 +578,16 @@ namespace mideVel
         protected override void OnStart(string[] args)
         {
             Global.getInstance().Log("START", "START", "initialTimerDelay = " + Global.getInstance().defaultTimerDelay, DateTime.Now);
+            isStopped = false;
             Timer.Enabled = true;
         }
 
         protected override void OnStop()
         {
             Global.getInstance().Log("STOP", "STOP", "Ticks = " + TimerTick, DateTime.Now);
-            // Disabling the timer stops new ticks but does not wait for a run already in progress.
+            // Disabling the timer stops new ticks but does not wait for a run already in progress;
+            // isStopped keeps that run from turning the timer back on.
+            isStopped = true;
             Timer.Enabled = false;
         }
     }

@@ -52,16 +52,23 @@ namespace mideVel.Tests
             Assert.Equal(3, History("351012345671"));
         }
 
-        // A 401 while the stored token looks valid is retried until it expires and a new one is got.
+        // A 401 while the stored token looks valid is retried once, with a new token; a statement
+        // call that is refused again is counted as an API error and the tick goes on.
         [Fact]
         public void BocRetriesOnAccessTokenExpired()
         {
-            Srv("update API_Requests set access_token = 'not-issued', expires_in = @p0 where BankID = 2", DateTime.Now.AddSeconds(2).ToString("yyyyMMddHHmmssfff"));
-            Tick();
-            Assert.True(Convert.ToInt32(LogsValue("select count(*) from PSD2_API_Requests where FunctionName = 'BOC_GetAvlBalance' and httpStatus = 'Unauthorized'")) > 1);
+            Srv("update API_Requests set access_token = 'not-issued', expires_in = @p0 where BankID = 2", DateTime.Now.AddHours(1).ToString("yyyyMMddHHmmssfff"));
+            Assert.True(System.Threading.Tasks.Task.Run(() => Tick()).Wait(60000));
+            Assert.Equal(1, LogsValue("select count(*) from PSD2_API_Requests where FunctionName = 'BOC_GetAvlBalance' and httpStatus = 'Unauthorized'"));
             Assert.StartsWith("boc-", Token(2));
             Assert.Equal(2500.40m, Balance("351012345671"));
             Assert.Equal(5, History("351012345671"));
+            Srv("update Utilities set utilityValue = replace(utilityValue, 'client_secret=CLIENTSECRETVAR', 'client_secret=wrong') where utilityKey = 'PSD2_BOC_GetAccStatement'");
+            Srv("update User_PSD2_Accounts set AvailableBalance = 5 where BankID = 3");
+            Assert.True(System.Threading.Tasks.Task.Run(() => Tick()).Wait(60000));
+            Assert.Equal(4, LogsValue("select count(*) from PSD2_API_Requests where FunctionName = 'BOC_GetAccStatement' and httpStatus = 'Unauthorized'"));
+            Assert.Equal(2, LogCount("PROCESS", "WARNING ", "APIErrors : %"));
+            Assert.Equal(845.10m, Balance("0123456789"));
         }
 
         // Job 7

@@ -183,6 +183,20 @@ namespace mideVel.Tests
             string file = Path.Combine(BinDir, "PSD2_SrvLogs", DateTime.Now.ToString("yyyy"), DateTime.Now.ToString("MM"), DateTime.Now.ToString("dd"), DateTime.Now.ToString("dd") + ".txt");
             string last = File.ReadAllLines(file).Last();
             Assert.StartsWith("eventName : TEST, eventType : FILE, description : \"no log database ", last);
+            // With the text file unwritable too, Log gives up on it and returns.
+            File.Move(file, file + ".keep");
+            Directory.CreateDirectory(file);
+            try
+            {
+                G.LogConString = "Data Source=127.0.0.1,1;Initial Catalog=PSD2Logs;User ID=mideVel;Password=mideVel;Connect Timeout=1";
+                Assert.True(System.Threading.Tasks.Task.Run(() => G.Log("TEST", "FILE", "nowhere to log", DateTime.Now)).Wait(30000));
+            }
+            finally
+            {
+                G.LogConString = logConString;
+                Directory.Delete(file);
+                File.Move(file + ".keep", file);
+            }
         }
 
         // Job 11: a failed lookup mails AlertMails through the SMTP server, with STARTTLS and AUTH.
